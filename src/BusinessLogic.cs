@@ -394,7 +394,7 @@ namespace IxveVo.Shared
                                     });
                                 }
                             }
-                        });
+                        }).Unwrap();
                     }
                     else
                     {

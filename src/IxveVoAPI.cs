@@ -20,8 +20,10 @@ namespace IxveVo.Shared
     {
         private static string apiUsername = "API_USERNAME";
         private static string apiPassword = "API_PASSWORD";
-        private static string apiUrl = "https://www.hosting.example/billing/modules/addons/whmcsapimodule/response.php";
-        private static string remoteIpReflectUrl = "https://www.hosting.example/billing/modules/addons/dns_client/reflect.php";
+        // IXVEVO_HOST, when set, points both URLs at another host, such as a local stand-in.
+        private static string apiHost = Environment.GetEnvironmentVariable("IXVEVO_HOST") ?? "https://www.hosting.example";
+        private static string apiUrl = apiHost + "/billing/modules/addons/whmcsapimodule/response.php";
+        private static string remoteIpReflectUrl = apiHost + "/billing/modules/addons/dns_client/reflect.php";
 
         private static byte[] sAddEntropy = { 0, 0, 0, 0, 0, 0, 0 };
         static HttpClient hClient = new HttpClient();

@@ -132,7 +132,7 @@ namespace IxveVoService
                 context.Response.Close();
                 return;
             }
-            Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " -> " + answer["result"]);
+            Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " -> " + answer.ToString(Formatting.None));
             byte[] body = Encoding.UTF8.GetBytes(answer.ToString(Formatting.None));
             context.Response.ContentType = "application/json";
             context.Response.OutputStream.Write(body, 0, body.Length);

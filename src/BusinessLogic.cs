@@ -361,7 +361,10 @@ namespace IxveVo.Shared
                                         await IxveVoApi.SetActiveNetwork(nwChgTo.UserId, nwChgTo.Id).ContinueWith((a) =>
                                         {
                                             //Fire OnNetworkChanged internally
-                                            OnNetworkChanged(nwChgTo);
+                                            if (a.Result)
+                                            {
+                                                OnNetworkChanged(nwChgTo);
+                                            }
                                         });
                                     }
                                     else
@@ -374,7 +377,10 @@ namespace IxveVo.Shared
                                             await IxveVoApi.SetActiveNetwork(nwHomeDefault.UserId, nwHomeDefault.Id).ContinueWith((a) =>
                                             {
                                                 //Fire OnNetworkChanged internally
-                                                OnNetworkChanged(nwHomeDefault);
+                                                if (a.Result)
+                                                {
+                                                    OnNetworkChanged(nwHomeDefault);
+                                                }
                                             });
 
                                             IxveVoApi.WriteLog("Sending IP update for default home network");

@@ -146,7 +146,8 @@ namespace IxveVo.Shared
         /// <summary>
         /// Sets the active network for the user
         /// </summary>
-        public static async Task SetActiveNetwork(int userId, int networkID)
+        /// <returns>True when the service accepted the switch</returns>
+        public static async Task<bool> SetActiveNetwork(int userId, int networkID)
         {
             try
             {
@@ -165,12 +166,14 @@ namespace IxveVo.Shared
                 var response = await apiResult.Content.ReadAsStringAsync();
                 WriteDebug("API set_active_network: " + apiResult.StatusCode + " Response: " + response);
 
-
+                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<APIDataResponse>(response);
+                return apiResult.IsSuccessStatusCode && "success".Equals(result?.Result, StringComparison.CurrentCultureIgnoreCase);
             }
             catch (Exception ex)
             {
                 WriteError(ex.ToString());
             }
+            return false;
         }
 
         public static void WriteError(string logMessage)

@@ -183,11 +183,12 @@ namespace IxveVo.Shared.Tests
             Assert.Equal(IPAddress.Loopback, changed.Remote);
         }
 
-        private async Task<List<NetworksAvailable.NetworkData>> RefreshSwitches()
+        private async Task<List<NetworksAvailable.NetworkData>> RefreshSwitches(EventHandler<NetworksAvailable.NetworkData> networkAdded = null)
         {
             var logic = new BusinessLogic();
             var changes = new List<NetworksAvailable.NetworkData>();
             logic.NetworkChanged += (s, nw) => changes.Add(nw);
+            logic.NetworkAdded += networkAdded;
             await logic.Login("user@example.com", "secret");
             await logic.RefreshAddress();
             return changes;
@@ -207,6 +208,13 @@ namespace IxveVo.Shared.Tests
             Assert.Equal(11, client.ActiveNetwork);
             Assert.Equal("Home Network", Assert.Single(changes).NetworkName);
             Assert.Equal("127.0.0.1", client.IP);
+
+            // The service drops the profile between the list and the switch: the switch fails, so
+            // no change is announced.
+            client.Networks[1].IP = "127.0.0.1";
+            changes = await RefreshSwitches((s, nw) => client.Networks.RemoveAll(n => n.Id == 12));
+            Assert.Equal(11, client.ActiveNetwork);
+            Assert.Empty(changes);
         }
 
         [Fact]

@@ -328,6 +328,8 @@ namespace IxveVo.Shared
                         // !!!MISC: Network list refresh should only be called when changes have occured/on init.
                         await UpdateNetworkList().ContinueWith(async (newNwList) =>
                         {
+                            // Rethrows a failed list refresh, so it reaches the catch below
+                            await newNwList;
                             NetworkInfo newCurNw = await IxveVoApi.GetCurrentNetwork(uInfo.UserId);
                             if (newCurNw != null)
                             {
@@ -384,7 +386,7 @@ namespace IxveVo.Shared
                                             });
 
                                             IxveVoApi.WriteLog("Sending IP update for default home network");
-                                            await IxveVoApi.UpdateIp(uInfo.UserId, dbNwCurremoteIp, newRemoteIp).ContinueWith(async a => await UpdateNetworkList());
+                                            await IxveVoApi.UpdateIp(uInfo.UserId, dbNwCurremoteIp, newRemoteIp).ContinueWith(async a => await UpdateNetworkList()).Unwrap();
                                         }
                                     }
                                 }

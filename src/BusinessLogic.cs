@@ -262,7 +262,7 @@ namespace IxveVo.Shared
                 try
                 {
                     // A failure here is only logged; the remote check still runs.
-                    var localIps = await Dns.GetHostAddressesAsync("localhost");
+                    var localIps = await Dns.GetHostAddressesAsync(Dns.GetHostName());
                     curAddrInfo.Local = localIps;
                 }
                 catch (Exception ex)

@@ -168,8 +168,8 @@ namespace IxveVo.Shared
         {
             if (ipUpdateTimer != null)
             {
-                // -1 is Timeout.Infinite, which stops further ticks without disposing the timer.
-                ipUpdateTimer.Change(-1, -1);
+                // Stops further ticks without disposing the timer.
+                ipUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 

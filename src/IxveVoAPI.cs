@@ -130,8 +130,7 @@ namespace IxveVo.Shared
                         newip = newIp.ToString(),
                         clientid = userId
                     }));
-                var url = apiUrl;
-                WriteDebug("API dns_update_ip: " + url + " Req: ****");
+                WriteDebug("API dns_update_ip: " + apiUrl + " Req: ****");
                 var apiResult = await hClient.PostAsync(apiUrl, postData);
                 var response = await apiResult.Content.ReadAsStringAsync();
                 WriteDebug("API dns_update_ip: " + apiResult.StatusCode + " Response: " + response);
@@ -245,8 +244,7 @@ namespace IxveVo.Shared
                         responsetype = 1,
                         clientemail = emailAddress
                     }));
-                var url = apiUrl;
-                WriteDebug("API getClientIDByEmail: " + url + " Req: ****");
+                WriteDebug("API getClientIDByEmail: " + apiUrl + " Req: ****");
                 var apiResult = await hClient.PostAsync(apiUrl, postData);
                 var responseData = await apiResult.Content.ReadAsStringAsync();
                 var result = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(responseData);
@@ -285,8 +283,7 @@ namespace IxveVo.Shared
                         responsetype = 1,
                         clientid = userId
                     }));
-                var url = apiUrl;
-                WriteDebug("API dns_get_ip: " + url + " Req: ****");
+                WriteDebug("API dns_get_ip: " + apiUrl + " Req: ****");
                 var apiResult = await hClient.PostAsync(apiUrl, postData);
                 var response = await apiResult.Content.ReadAsStringAsync();
                 WriteDebug("API dns_get_ip: " + apiResult.StatusCode + " Response: " + response);
@@ -326,8 +323,7 @@ namespace IxveVo.Shared
                         responsetype = 1,
                         clientid = userId
                     }));
-                var url = apiUrl;
-                WriteDebug("API get_active_network: " + url + " Req: ****");
+                WriteDebug("API get_active_network: " + apiUrl + " Req: ****");
                 var apiResult = await hClient.PostAsync(apiUrl, postData);
                 var response = await apiResult.Content.ReadAsStringAsync();
                 WriteDebug("API get_active_network: " + apiResult.StatusCode + " Response: " + response);
@@ -358,8 +354,7 @@ namespace IxveVo.Shared
                         responsetype = 1,
                         clientid = userId
                     }));
-                var url = apiUrl;
-                WriteDebug("API get_all_networks: " + url + " Req: ****");
+                WriteDebug("API get_all_networks: " + apiUrl + " Req: ****");
                 var apiResult = await hClient.PostAsync(apiUrl, postData);
                 var response = await apiResult.Content.ReadAsStringAsync();
                 WriteDebug("API get_all_networks: " + apiResult.StatusCode + " Response: " + response);
@@ -387,9 +382,8 @@ namespace IxveVo.Shared
                 using (HttpClient hClient = new HttpClient())
                 {
 
-                    var url = remoteIpReflectUrl;
-                    WriteDebug("API getExternalIP Reflection: " + url + " ReqGet");
-                    var apiResult = await hClient.GetAsync(url);
+                    WriteDebug("API getExternalIP Reflection: " + remoteIpReflectUrl + " ReqGet");
+                    var apiResult = await hClient.GetAsync(remoteIpReflectUrl);
                     var response = await apiResult.Content.ReadAsStringAsync();
                     WriteDebug("API GetExternalIP Reflection: " + apiResult.StatusCode + " Response: " + response);
 
@@ -428,8 +422,7 @@ namespace IxveVo.Shared
                         useremail = userName,
                         userpassword = password
                     }));
-                var url = apiUrl;
-                WriteDebug("API authenticate_user: " + url + " Req: ****");
+                WriteDebug("API authenticate_user: " + apiUrl + " Req: ****");
                 var apiResult = await hClient.PostAsync(apiUrl, postData);
                 var response = await apiResult.Content.ReadAsStringAsync();
                 WriteDebug("API authenticate_user: " + apiResult.StatusCode + " Response: ****");

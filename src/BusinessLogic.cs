@@ -185,7 +185,7 @@ namespace IxveVo.Shared
                 {
                     // Without rememberLogin the credentials are stored as empty strings, but the
                     // UserId and flag are still stored.
-                    var loginSucceeded = await Login(new UserInfo()
+                    return await Login(new UserInfo()
                     {
                         UserId = loginOk.UserId,
                         LoginType = UserInfo.LoginTypes.Username,
@@ -193,8 +193,6 @@ namespace IxveVo.Shared
                         Password = rememberLogin ? password : "",
                         RememberLogin = rememberLogin
                     });
-
-                    return loginSucceeded;
                 }
             }
             catch (Exception ex)
@@ -262,8 +260,7 @@ namespace IxveVo.Shared
                 try
                 {
                     // A failure here is only logged; the remote check still runs.
-                    var localIps = await Dns.GetHostAddressesAsync(Dns.GetHostName());
-                    curAddrInfo.Local = localIps;
+                    curAddrInfo.Local = await Dns.GetHostAddressesAsync(Dns.GetHostName());
                 }
                 catch (Exception ex)
                 {

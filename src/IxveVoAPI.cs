@@ -429,8 +429,7 @@ namespace IxveVo.Shared
 
                 if (apiResult.IsSuccessStatusCode)
                 {
-                    string responseString = await apiResult.Content.ReadAsStringAsync();
-                    uld = Newtonsoft.Json.JsonConvert.DeserializeObject<UserLoginDetails>(responseString);
+                    uld = Newtonsoft.Json.JsonConvert.DeserializeObject<UserLoginDetails>(response);
                 }
 
             }
